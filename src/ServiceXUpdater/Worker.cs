@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using System;
@@ -18,13 +19,15 @@ namespace ServiceXUpdater
         private static bool DownloadingInProgress = false;
         private static bool DownloadDone = false;
         private static bool UpdateIsDone = false;
+        private static string UpdateUrl = "https://updates.example/WindowsServiceX2.exe";
 
         public static string LocalConfigFolderHelper = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\ServiceX2\\";
 
         private ServiceController sc;
 
-        public Worker(ILogger<Worker> logger)
+        public Worker(ILogger<Worker> logger, IConfiguration configuration)
         {
+            UpdateUrl = configuration["UpdateUrl"] ?? UpdateUrl;
             sc = new ServiceController();
             _logger = logger;
         }
@@ -163,11 +166,11 @@ namespace ServiceXUpdater
             }
             try
             {
-                WriteToFile($"[{DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss")}] INFO: Downloading string => -o {appPath}\\WindowsServiceX2.exe https://updates.example/WindowsServiceX2.exe");
+                WriteToFile($"[{DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss")}] INFO: Downloading string => -o {appPath}\\WindowsServiceX2.exe {UpdateUrl}");
 
                 using (HttpClient client = new HttpClient())
                 {
-                    using (Stream s = await client.GetStreamAsync("https://updates.example/WindowsServiceX2.exe"))
+                    using (Stream s = await client.GetStreamAsync(UpdateUrl))
                     {
                         using (FileStream fs = new FileStream(appPath + "\\WindowsServiceX2.exe", FileMode.OpenOrCreate))
                         {
