@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -15,10 +14,10 @@ public class UpdateCycleTests
     [Fact]
     public async Task UpdaterReplacesAndRestartsServiceX2ThenStopsItself()
     {
-        var services = Directory.CreateTempSubdirectory().FullName;
-        Environment.SetEnvironmentVariable("SERVICES_DIR", services);
-        File.WriteAllText(Path.Combine(services, "WindowsServiceX2"), "Stopped");
-        File.WriteAllText(Path.Combine(services, "ServiceXUpdater"), "Running");
+        var servicesDir = Directory.CreateTempSubdirectory().FullName;
+        Environment.SetEnvironmentVariable("SERVICES_DIR", servicesDir);
+        File.WriteAllText(Path.Combine(servicesDir, "WindowsServiceX2"), "Stopped");
+        File.WriteAllText(Path.Combine(servicesDir, "ServiceXUpdater"), "Running");
         var config = Directory.CreateTempSubdirectory().FullName;
         Worker.LocalConfigFolderHelper = config + "/";
         Directory.CreateDirectory(Worker.LocalConfigFolderHelper + "\\Logs");
@@ -45,12 +44,12 @@ public class UpdateCycleTests
             .Build();
         await host.StartAsync();
         var clock = Stopwatch.StartNew();
-        while (File.ReadAllText(Path.Combine(services, "ServiceXUpdater")) != "Stopped" && clock.Elapsed.TotalSeconds < 30)
+        while (File.ReadAllText(Path.Combine(servicesDir, "ServiceXUpdater")) != "Stopped" && clock.Elapsed.TotalSeconds < 30)
             await Task.Delay(200);
         await host.StopAsync();
 
-        Assert.Equal("Stopped", File.ReadAllText(Path.Combine(services, "ServiceXUpdater")));
-        Assert.Equal("Running", File.ReadAllText(Path.Combine(services, "WindowsServiceX2")));
+        Assert.Equal("Stopped", File.ReadAllText(Path.Combine(servicesDir, "ServiceXUpdater")));
+        Assert.Equal("Running", File.ReadAllText(Path.Combine(servicesDir, "WindowsServiceX2")));
         Assert.Equal("new", File.ReadAllText(exe));
         Assert.Equal("old", File.ReadAllText(exe + ".bak"));
         var log = File.ReadAllText(Directory.GetFiles(config, "*UpdateLog_*")[0]);
