@@ -18,8 +18,8 @@ public class UpdateCycleTests
         Environment.SetEnvironmentVariable("SERVICES_DIR", servicesDir);
         File.WriteAllText(Path.Combine(servicesDir, "WindowsServiceX2"), "Stopped");
         File.WriteAllText(Path.Combine(servicesDir, "ServiceXUpdater"), "Running");
-        var config = Directory.CreateTempSubdirectory().FullName;
-        Worker.LocalConfigFolderHelper = config + "/";
+        var configDir = Directory.CreateTempSubdirectory().FullName;
+        Worker.LocalConfigFolderHelper = configDir + "/";
         Directory.CreateDirectory(Worker.LocalConfigFolderHelper + "\\Logs");
         var exe = Path.GetDirectoryName(AppContext.BaseDirectory) + "\\WindowsServiceX2.exe";
         File.WriteAllText(exe, "old");
@@ -31,7 +31,7 @@ public class UpdateCycleTests
         using var server = new HttpListener();
         server.Prefixes.Add(url);
         server.Start();
-        var serving = Task.Run(async () =>
+        _ = Task.Run(async () =>
         {
             var context = await server.GetContextAsync();
             await context.Response.OutputStream.WriteAsync("new"u8.ToArray());
@@ -52,7 +52,7 @@ public class UpdateCycleTests
         Assert.Equal("Running", File.ReadAllText(Path.Combine(servicesDir, "WindowsServiceX2")));
         Assert.Equal("new", File.ReadAllText(exe));
         Assert.Equal("old", File.ReadAllText(exe + ".bak"));
-        var log = File.ReadAllText(Directory.GetFiles(config, "*UpdateLog_*")[0]);
+        var log = File.ReadAllText(Directory.GetFiles(configDir, "*UpdateLog_*")[0]);
         Assert.Contains("Downloading done", log);
         Assert.Contains("ServiceX2 started", log);
     }
