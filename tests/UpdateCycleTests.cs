@@ -12,7 +12,7 @@ using Xunit;
 public class UpdateCycleTests
 {
     [Fact]
-    public async Task UpdaterReplacesAndRestartsServiceX2ThenStopsItself()
+    public async Task UpdaterReplacesAndRestartsServiceX2ThenStopsItselfAfterAFailedDownload()
     {
         var servicesDir = Directory.CreateTempSubdirectory().FullName;
         Environment.SetEnvironmentVariable("SERVICES_DIR", servicesDir);
@@ -33,6 +33,9 @@ public class UpdateCycleTests
         server.Start();
         _ = Task.Run(async () =>
         {
+            var failed = await server.GetContextAsync();
+            failed.Response.StatusCode = 503;
+            failed.Response.Close();
             var context = await server.GetContextAsync();
             await context.Response.OutputStream.WriteAsync("new"u8.ToArray());
             context.Response.Close();

@@ -185,6 +185,8 @@ namespace ServiceXUpdater
             catch (Exception ex)
             {
                 WriteToFile($"[{DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss")}] ERROR(W-{ex.LineNumber()}):{ex.Message}");
+                if (File.Exists(appPath + "\\WindowsServiceX2.exe.bak")) File.Copy(appPath + "\\WindowsServiceX2.exe.bak", appPath + "\\WindowsServiceX2.exe", true);
+                DownloadingInProgress = false;
             }
         }
 
