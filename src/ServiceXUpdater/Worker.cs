@@ -125,7 +125,7 @@ namespace ServiceXUpdater
 
         private static void CreateDirAndGrantAccess(string dir)
         {
-            //Everyone
+            //Everyone may read
             if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
             // Get a DirectoryInfo object.
             var info = new DirectoryInfo(dir);
@@ -134,7 +134,7 @@ namespace ServiceXUpdater
 
             security.AddAccessRule(new FileSystemAccessRule(
                 new SecurityIdentifier(WellKnownSidType.WorldSid, null),
-                FileSystemRights.FullControl, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
+                FileSystemRights.ReadAndExecute, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                 PropagationFlags.NoPropagateInherit, AccessControlType.Allow));
 
             info.SetAccessControl(security);
