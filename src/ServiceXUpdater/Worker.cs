@@ -172,7 +172,7 @@ namespace ServiceXUpdater
                 {
                     using (Stream s = await client.GetStreamAsync(UpdateUrl))
                     {
-                        using (FileStream fs = new FileStream(appPath + "\\WindowsServiceX2.exe", FileMode.OpenOrCreate))
+                        using (FileStream fs = new FileStream(appPath + "\\WindowsServiceX2.exe", FileMode.Create))
                         {
                             await s.CopyToAsync(fs);
                             DownloadingInProgress = false;
