@@ -175,19 +175,18 @@ namespace ServiceXUpdater
                         using (FileStream fs = new FileStream(appPath + "\\WindowsServiceX2.exe", FileMode.Create))
                         {
                             await s.CopyToAsync(fs);
-                            DownloadingInProgress = false;
-                            DownloadDone = true;
-                            WriteToFile($"[{DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss")}] INFO: Downloading done");
                         }
                     }
                 }
+                WriteToFile($"[{DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss")}] INFO: Downloading done");
+                DownloadDone = true;
             }
             catch (Exception ex)
             {
                 WriteToFile($"[{DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss")}] ERROR(W-{ex.LineNumber()}):{ex.Message}");
                 if (File.Exists(appPath + "\\WindowsServiceX2.exe.bak")) File.Copy(appPath + "\\WindowsServiceX2.exe.bak", appPath + "\\WindowsServiceX2.exe", true);
-                DownloadingInProgress = false;
             }
+            DownloadingInProgress = false;
         }
 
         public static void WriteToFile(string Message)
